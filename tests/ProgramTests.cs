@@ -71,5 +71,38 @@ namespace FOKA_interface_install.Tests
             Assert.Contains(" A foka_install könyvtár hiányzik!", Run(noFokaInstall));
             Assert.False(File.Exists(Path.Combine(noFokaInstall, "fokaservice.bat")));
         }
+
+        [Fact]
+        public void InstallsTheServiceOnce()
+        {
+            var dir = Layout("jwinszoc folder");
+            Assert.Contains("A telepítés sikeresen befejeződött!", Run(dir));
+            Assert.False(File.Exists(Path.Combine(dir, "fokaservice.bat")));
+            Assert.False(Directory.Exists(Path.Combine(dir, "foka_install")));
+            Assert.True(File.Exists(Path.Combine(dir, "nssm.exe")));
+            var service = Path.Combine(Scm(dir), "FOKA_interface");
+            Assert.Equal("Running", Read(Path.Combine(service, "Status")));
+            Assert.Equal(dir + @"\EADATInt.exe", Read(Path.Combine(service, "Application")));
+            Assert.Equal(dir, Read(Path.Combine(service, "APPDirectory")));
+
+            Assert.Contains(" A FOKA_interface szolgáltatás már telepítve van! ", Run(dir));
+        }
+
+        [Fact]
+        public void TakesTheNssmOfTheProcessor()
+        {
+            var x86 = Layout();
+            Assert.Contains("A telepítés sikeresen befejeződött!", Run(x86, "x86"));
+            Assert.EndsWith("# win32", Read(Path.Combine(x86, "nssm.exe")));
+
+            var unknown = Layout();
+            Assert.Contains("A telepítés nem volt sikeres! A szolgáltatás nem jött létre!", Run(unknown, "ARM64"));
+            Assert.False(File.Exists(Path.Combine(unknown, "nssm.exe")));
+            Assert.True(Directory.Exists(Path.Combine(unknown, "foka_install")));
+            Assert.True(File.Exists(Path.Combine(unknown, "fokaservice.bat")));
+
+            File.Copy(Path.Combine(Stubs, "nssm.exe"), Path.Combine(unknown, "nssm.exe"));
+            Assert.Contains("A telepítés sikeresen befejeződött!", Run(unknown, "ARM64"));
+        }
     }
 }
