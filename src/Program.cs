@@ -54,6 +54,7 @@ namespace FOKA_interface_install
                     case "AMD64":
                         MoveFiles(directory + @"\win64\nssm.exe", CurrDirectory() + @"\nssm.exe"); break;
                 }
+                EadatFilesMove();
             }
 
         }

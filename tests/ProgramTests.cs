@@ -76,10 +76,14 @@ namespace FOKA_interface_install.Tests
         public void InstallsTheServiceOnce()
         {
             var dir = Layout("jwinszoc folder");
+            File.WriteAllText(Path.Combine(dir, "foka_install", "eadat", "EADAT.ini"), "eadat");
+            File.WriteAllText(Path.Combine(dir, "foka_install", "eadat", "tabla.dat"), "tabla");
             Assert.Contains("A telepítés sikeresen befejeződött!", Run(dir));
             Assert.False(File.Exists(Path.Combine(dir, "fokaservice.bat")));
             Assert.False(Directory.Exists(Path.Combine(dir, "foka_install")));
             Assert.True(File.Exists(Path.Combine(dir, "nssm.exe")));
+            Assert.Equal("eadat", Read(Path.Combine(dir, "EADAT.ini")));
+            Assert.Equal("tabla", Read(Path.Combine(dir, "tabla.dat")));
             var service = Path.Combine(Scm(dir), "FOKA_interface");
             Assert.Equal("Running", Read(Path.Combine(service, "Status")));
             Assert.Equal(dir + @"\EADATInt.exe", Read(Path.Combine(service, "Application")));
