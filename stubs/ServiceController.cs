@@ -1,7 +1,6 @@
 // Stand-in for the Windows service manager's System.ServiceProcess.ServiceController, compiled
 // into the program only off Windows. A service is the folder $SCM_DIR/NAME that stubs/nssm.exe
 // writes (SCM_DIR defaults to the folder scm in the temp folder); its Status file holds the state.
-using System;
 using System.IO;
 
 namespace System.ServiceProcess

@@ -19,9 +19,10 @@ namespace FOKA_interface_install.Tests
                 File.WriteAllText(Path.Combine(dir, file), "");
             foreach (var arch in new[] { "win32", "win64" })
             {
-                Directory.CreateDirectory(Path.Combine(dir, "foka_install", arch));
-                File.Copy(Path.Combine(Stubs, "nssm.exe"), Path.Combine(dir, "foka_install", arch, "nssm.exe"));
-                File.AppendAllText(Path.Combine(dir, "foka_install", arch, "nssm.exe"), "# " + arch + "\n");
+                var nssm = Path.Combine(dir, "foka_install", arch, "nssm.exe");
+                Directory.CreateDirectory(Path.GetDirectoryName(nssm));
+                File.Copy(Path.Combine(Stubs, "nssm.exe"), nssm);
+                File.AppendAllText(nssm, "# " + arch + "\n");
             }
             return dir;
         }
