@@ -2,8 +2,10 @@ using System;
 using System.Linq;
 using System.ServiceProcess;
 using System.Diagnostics;
+using System.Globalization;
 using System.IO;
 using System.Security.Principal;
+using System.Text;
 using Microsoft.Win32;
 
 
@@ -173,7 +175,8 @@ namespace FOKA_interface_install
         {
             if (!FileExists("fokaservice.bat"))
             {
-                StreamWriter Bat = new StreamWriter("fokaservice.bat", true);
+                // cmd.exe reads the batch file in the OEM code page, so it is written in that one.
+                StreamWriter Bat = new StreamWriter("fokaservice.bat", true, Encoding.GetEncoding(CultureInfo.CurrentCulture.TextInfo.OEMCodePage));
                 // Paths are quoted so that install folders containing spaces work. The service
                 // runs EADATInt.exe from the current folder, with that folder as its working
                 // directory.

@@ -42,6 +42,7 @@ namespace FOKA_interface_install.Tests
             start.Environment["PROCESSOR_ARCHITECTURE"] = arch;
             start.Environment["PATH"] = Stubs + ":" + Environment.GetEnvironmentVariable("PATH");
             start.Environment["SCM_DIR"] = Scm(dir);
+            start.Environment["LC_ALL"] = "C.UTF-8";
             using var process = Process.Start(start);
             process.StandardInput.Close();
             var output = process.StandardOutput.ReadToEnd();
@@ -76,7 +77,7 @@ namespace FOKA_interface_install.Tests
         [Fact]
         public void InstallsTheServiceOnce()
         {
-            var dir = Layout("jwinszoc folder");
+            var dir = Layout("jwinszoc könyvtár");
             File.WriteAllText(Path.Combine(dir, "foka_install", "eadat", "EADAT.ini"), "eadat");
             File.WriteAllText(Path.Combine(dir, "foka_install", "eadat", "tabla.dat"), "tabla");
             Assert.Contains("A telepítés sikeresen befejeződött!", Run(dir));
