@@ -49,7 +49,7 @@ namespace FOKA_interface_install
                 { Console.WriteLine(); Console.WriteLine(" A foka_install könyvtár hiányzik!"); Console.ReadKey(); Exit(); }
                 // Only x86 and AMD64 are handled; any other architecture value moves nothing, so
                 // the batch file's nssm calls would fail and the service check in Main reports it.
-                switch (ArhitectCheck())
+                switch (ArchitectureCheck())
                 {
                     case "x86":
                         MoveFiles(directory + @"\win32\nssm.exe", CurrDirectory() + @"\nssm.exe"); break;
@@ -110,7 +110,7 @@ namespace FOKA_interface_install
             var dir = Directory.GetCurrentDirectory();
             return dir;
         }
-        private static string ArhitectCheck()
+        private static string ArchitectureCheck()
         {
             string arch = Environment.GetEnvironmentVariable("PROCESSOR_ARCHITECTURE");
             return arch;
@@ -171,7 +171,7 @@ namespace FOKA_interface_install
         /// The writer appends, so any earlier batch file is deleted first and the method recurses
         /// once to write the commands into an empty file.
         /// </summary>
-        private static void BatCreater()
+        private static void BatCreator()
         {
             if (!FileExists("fokaservice.bat"))
             {
@@ -182,11 +182,11 @@ namespace FOKA_interface_install
                 // directory.
                 var binpath = "nssm install FOKA_interface" + " \"" + CurrDirectory() + @"\EADATInt.exe" + "\"";
                 var appdirectory = "nssm set FOKA_interface APPDirectory" + " \"" + CurrDirectory() + "\"";
-                var tpye = "nssm set FOKA_interface Type SERVICE_WIN32_OWN_PROCESS";
+                var type = "nssm set FOKA_interface Type SERVICE_WIN32_OWN_PROCESS";
                 var start = "nssm start FOKA_interface";
                 Bat.WriteLine(binpath);
                 Bat.WriteLine(appdirectory);
-                Bat.WriteLine(tpye);
+                Bat.WriteLine(type);
                 Bat.WriteLine(start);
                 Bat.Flush();
                 Bat.Close();
@@ -194,7 +194,7 @@ namespace FOKA_interface_install
             else
             {
                 File.Delete("fokaservice.bat");
-                BatCreater();
+                BatCreator();
             }
         }
         /// <summary>
@@ -205,7 +205,7 @@ namespace FOKA_interface_install
         {
             Console.Title = "FOKA_interface_install";
             CheckAll();
-            BatCreater();
+            BatCreator();
             InstallNssm("fokaservice.bat");
             // The service is verified after the script runs. On failure, foka_install and the
             // batch file are kept.
