@@ -125,12 +125,7 @@ namespace FOKA_interface_install
             string[] strFiles = Directory.GetFiles(path);
             foreach (string file in strFiles)
             {
-                string from;
-                string to;
-                from = @file;
-                to = Path.GetFileName(file);
-
-                File.Move(from, CurrDirectory() + @"\" + to);
+                File.Move(file, CurrDirectory() + @"\" + Path.GetFileName(file));
             }
         }
         private static void Exit()
